@@ -9,6 +9,8 @@
  */
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
+using System.Diagnostics;
 using System.IO;
 using System.Security.Cryptography;
 using System.Text;
@@ -17,6 +19,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
+using Microsoft.Win32;
 
 /// <summary>Тоглоомын сан дахь монгол орчуулгыг суулгах, устгах.</summary>
 internal partial class LauncherWindow {
@@ -127,5 +130,85 @@ internal partial class LauncherWindow {
       Notice("Орчуулгыг устгалаа.");
     } catch (InvalidOperationException exception) { Notice(exception.Message); }
     catch (Exception) { Notice("Орчуулгыг устгаж чадсангүй."); } finally { gameBusy = false; }
+  }
+  static string GameFolderFile { get { return Path.Combine(AppDir, "deadlock.txt"); } }
+
+  /// <summary>
+  /// The folder chosen on the settings page while it still holds the game, else Steam's own
+  /// library folder when the game is there, else null.
+  /// </summary>
+  static string FindDeadlock() {
+    try {
+      string saved = File.Exists(GameFolderFile) ? File.ReadAllText(GameFolderFile).Trim() : "";
+      if (Mod.IsDeadlock(saved)) return saved;
+    } catch (IOException) {
+    } catch (UnauthorizedAccessException) {}
+    string steam = Registry.GetValue(@"HKEY_CURRENT_USER\Software\Valve\Steam", "SteamPath", null) as string;
+    if (string.IsNullOrEmpty(steam)) return null;
+    string root = Path.Combine(steam, "steamapps", "common", "Deadlock");
+    return Mod.IsDeadlock(root) ? root : null;
+  }
+
+  /// <summary>Throws a message for the player when the folder cannot be changed now.</summary>
+  static void Ready(string root) {
+    if (!Mod.IsDeadlock(root))
+      throw new InvalidOperationException("Deadlock-ийн хавтас олдсонгүй. Тохиргооноос хавтсаа сонгоно уу.");
+    if (Process.GetProcessesByName("deadlock").Length > 0)
+      throw new InvalidOperationException("Deadlock ажиллаж байна. Тоглоомоо хаагаад дахин оролдоно уу.");
+  }
+
+  static string Fingerprint(byte[] bytes) {
+    using (SHA256 sha = SHA256.Create())
+      return BitConverter.ToString(sha.ComputeHash(bytes)).Replace("-", "").ToLowerInvariant();
+  }
+
+  static string PackCache(string scope) { return Path.Combine(AppDir, "package-" + scope + ".bin"); }
+
+  /// <summary>
+  /// The scope's cached package when it is readable and still has the manifest's size and
+  /// fingerprint; null otherwise.
+  /// </summary>
+  static byte[] Cached(string scope, long size, string sha) {
+    try {
+      byte[] bytes = ProtectedData.Unprotect(File.ReadAllBytes(PackCache(scope)),
+          Encoding.ASCII.GetBytes(scope), DataProtectionScope.CurrentUser);
+      return bytes.Length == size && Fingerprint(bytes) == sha ? bytes : null;
+    } catch (IOException) {
+      return null;
+    } catch (UnauthorizedAccessException) {
+      return null;
+    } catch (CryptographicException) {
+      return null;
+    }
+  }
+
+  /// <summary>Removes the translation when the owner marker names this scope.</summary>
+  static void RemoveIfOwned(string root, string scope) {
+    string marker = Path.Combine(root, "mongolian-mod-backup", "teldanex-owner.txt");
+    if (!File.Exists(marker) || File.ReadAllText(marker, Encoding.ASCII) != scope) return;
+    new Mod(root, null).Remove();
+    File.Delete(marker);
+  }
+
+  /// <summary>Writes beside the file first, so a failed write leaves the old file whole.</summary>
+  static void ReplaceSafe(string path, byte[] bytes) {
+    Directory.CreateDirectory(Path.GetDirectoryName(path));
+    string temporary = path + ".tmp";
+    File.WriteAllBytes(temporary, bytes);
+    if (File.Exists(path)) File.Replace(temporary, path, null);
+    else File.Move(temporary, path);
+  }
+
+  void OpenSteam() {
+    try {
+      using (Process.Start("steam://rungameid/1422450")) {}
+    } catch (Win32Exception) {
+      Notice("Steam-ийг нээж чадсангүй.");
+    }
+  }
+
+  static bool HasInstalledTranslation() {
+    string root = FindDeadlock();
+    return root != null && File.Exists(Path.Combine(root, "mongolian-mod-backup", "teldanex-owner.txt"));
   }
 }

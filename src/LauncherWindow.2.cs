@@ -143,7 +143,7 @@ internal partial class LauncherWindow : Window {
             if (status) detail = game.InProgress?"Орчуулж байна":"Орчуулга бэлэн";
             // In-progress games use the muted colour, and ready ones use the accent colour.
             if (detail!="") stack.Children.Add(LabelText(detail,13,game.InProgress?Muted:"#70E9D0",false));
-            var open = BasicButton(stack,game.Title,delegate {PickGame(game);},"#00000000","#00000000",10);
+            var open = BasicButton(stack,game.Title,delegate {SelectGame(game);},"#00000000","#00000000",10);
             open.HorizontalContentAlignment=HorizontalAlignment.Stretch;
             open.VerticalAlignment = VerticalAlignment.Top;
             open.Margin=new Thickness(8,0,8,22);

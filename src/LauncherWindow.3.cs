@@ -92,7 +92,7 @@ internal partial class LauncherWindow : Window {
         // The route is checked again because it may have changed to login or setup while the
         // request was pending.
         if (version == fetchVersion &&
-            Field(user, "user_id") == client.SavedUserId &&
+            Field(user, "account_id") == client.SavedUserId &&
             (!background ||
              route != "login" && route != "setup"))
           SetProfile(user, background);
@@ -195,7 +195,7 @@ internal partial class LauncherWindow : Window {
       AuthState = "idle";
       serverOffline = result.Status ==
         LoginStatus.Unavailable;
-      if (result.Status == LoginStatus.Ok) {
+      if (result.Status == LoginStatus.SignedIn) {
         registering = false;
         lastUsername = "";
         // The sign-in profile is used directly only when it is for AccessGameId; otherwise a

@@ -451,7 +451,7 @@ internal partial class LauncherWindow : Window
             {
                 // Scope sends "game" or "library", based on the checkbox at the moment of the
                 // click.
-                var body = new Dictionary<string, string> { { "id", id }, { "scope", Scope } };
+                var body = new Dictionary<string, string> { { "id", id }, { "scope", Scope }, { "game", game.Id } };
                 if (end.HasValue)
                 {
                     body.Add("expires_at", end.Value.ToString(System.Globalization.CultureInfo.InvariantCulture));
@@ -459,9 +459,9 @@ internal partial class LauncherWindow : Window
                 await owner.client.PostAsync("/admin/grant", body, CancellationToken.None);
                 // When the owner edits their own account, the window's own access state is
                 // reloaded before the card.
-                if (owner.account != null && String.Equals(owner.account.Id, id, StringComparison.OrdinalIgnoreCase))
+                if (owner.profile != null && String.Equals(Field(owner.profile, "account_id"), id, StringComparison.OrdinalIgnoreCase))
                 {
-                    await owner.Refresh();
+                    await owner.RefreshProfileAsync(true);
                 }
                 // Searches again instead of patching the card, so the redrawn card shows exactly
                 // what the server stored.
@@ -480,10 +480,10 @@ internal partial class LauncherWindow : Window
             }
             Perform("Эрх цуцалж байна…", async delegate
             {
-                await owner.client.PostAsync("/admin/revoke", new Dictionary<string, string> { { "id", id }, { "scope", Scope } }, CancellationToken.None);
-                if (owner.account != null && String.Equals(owner.account.Id, id, StringComparison.OrdinalIgnoreCase))
+                await owner.client.PostAsync("/admin/revoke", new Dictionary<string, string> { { "id", id }, { "scope", Scope }, { "game", game.Id } }, CancellationToken.None);
+                if (owner.profile != null && String.Equals(Field(owner.profile, "account_id"), id, StringComparison.OrdinalIgnoreCase))
                 {
-                    await owner.Refresh();
+                    await owner.RefreshProfileAsync(true);
                 }
                 var refreshed = await owner.client.PostAsync("/admin/search", new { account_id = id, game = game.Id }, CancellationToken.None);
                 ShowAccount(refreshed, id);
@@ -609,8 +609,8 @@ internal partial class LauncherWindow : Window
                 {
                     throw new InvalidDataException("Байршуулсан багцын тоглоом зөрж байна.");
                 }
-                // Reloads the game list so the launcher picks up the new package.
-                await owner.LoadGamesAsync();
+                // A background refresh redraws only the header, so this page stays as it is.
+                await owner.RefreshProfileAsync(true);
                 Message("Шинэ орчуулгын багц байршууллаа.");
             });
         }

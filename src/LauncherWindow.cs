@@ -1,7 +1,7 @@
 /*
  * Drives the window's page flow and sign-in. Navigate rebuilds the content host for a route string
  * under a rebuilt header, and the profile methods feed account responses into that same renderer.
- * Authenticate and RefreshProfileAsync call the client and hand results to SetProfile. SetProfile
+ * SignIn and RefreshProfileAsync call the client and hand results to SetProfile. SetProfile
  * drops responses for another account or game, bumps fetchVersion so older refreshes still in
  * flight discard themselves, and then either navigates or asks UpdateStatusView to redraw only
  * what changed. The remaining methods build controls: frozen brushes, a button template built in
@@ -10,6 +10,7 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Net.Http;
@@ -31,9 +32,110 @@ using System.Windows.Markup;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Imaging;
+using System.Windows.Threading;
 using Microsoft.Win32;
 
 internal partial class LauncherWindow : System.Windows.Window {
+	private const string Paper = "#EEF0F5", Muted = "#8F94A3", Rule = "#2B2F3A", Card = "#171A21";
+	private const string LoginSurface = "#18181F", LoginInk = "#F4F3F8", LoginDim = "#A8A6B5", LoginLine = "#363543";
+	private LoginClient client = new LoginClient(ReadOrigin());
+	// Cancelled when the window closes; every request and late callback checks it.
+	private readonly CancellationTokenSource lifetime = new CancellationTokenSource();
+	// The running sign-in's source, or null while none runs.
+	private CancellationTokenSource authWork;
+	private Dictionary<string, object> profile;
+	private string route = "", returnAfterLogin = "account", lastUsername = "";
+	private string AuthState { get; set; }
+	private string AuthMessage { get; set; }
+	private bool registering, serverOffline, gameBusy, refreshing, drawing;
+	private int fetchVersion, selectedSample, bannerIndex;
+	private readonly GameEntry[] catalog = MakeCatalog();
+	private GameEntry selectedGame;
+	private readonly Dictionary<string, BitmapSource> pictures = new Dictionary<string, BitmapSource>();
+	// Header and message line on the first row, the page below; the gallery overlay spans it all.
+	private readonly Grid shell = new Grid();
+	private readonly Grid host = new Grid();
+	private readonly Border header = new Border();
+	private readonly TextBlock notice = LabelText("", 13, "#CBC2FF");
+	private Grid galleryLayer;
+	private readonly DispatcherTimer heartbeat = new DispatcherTimer { Interval = TimeSpan.FromMinutes(1) };
+
+	internal LauncherWindow() {
+		AuthState = client.IsConfigured ? "idle" : "unconfigured";
+		AuthMessage = "";
+		Title = "ZalroNor";
+		Width = 1180;
+		Height = 760;
+		MinWidth = 900;
+		MinHeight = 600;
+		WindowStartupLocation = WindowStartupLocation.CenterScreen;
+		Background = Ink("#0F1117");
+		shell.ColumnDefinitions.Add(new ColumnDefinition());
+		shell.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+		shell.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+		shell.RowDefinitions.Add(new RowDefinition());
+		shell.Children.Add(header);
+		notice.VerticalAlignment = VerticalAlignment.Center;
+		notice.MaxWidth = 420;
+		notice.Margin = new Thickness(12, 0, 24, 0);
+		Grid.SetColumn(notice, 1);
+		shell.Children.Add(notice);
+		Grid.SetRow(host, 1);
+		Grid.SetColumnSpan(host, 2);
+		shell.Children.Add(host);
+		Content = shell;
+		Resources.Add(typeof(ScrollBar), SlimScrollStyle());
+		Loaded += OnLoaded;
+		heartbeat.Tick += HeartbeatTick;
+		Closed += (sender, e) => {
+			lifetime.Cancel();
+			heartbeat.Stop();
+			client.Dispose();
+		};
+		Navigate("library");
+	}
+
+	private bool IsOwner {
+		get { return Flag(profile, "admin"); }
+	}
+
+	private bool HasAccess {
+		get { return Flag(profile, "active") || Flag(profile, "library_active"); }
+	}
+
+	/// <summary>
+	/// Reads a value of a server answer as text; a null answer or a missing key gives "".
+	/// </summary>
+	private static string Field(Dictionary<string, object> data, string key) {
+		object value;
+		if (data == null || !data.TryGetValue(key, out value) || value == null) return "";
+		return Convert.ToString(value, CultureInfo.InvariantCulture);
+	}
+
+	private static long Number(Dictionary<string, object> data, string key) {
+		long value;
+		return long.TryParse(Field(data, key), NumberStyles.Integer, CultureInfo.InvariantCulture, out value) ? value : 0;
+	}
+
+	private static bool Flag(Dictionary<string, object> data, string key) {
+		object value;
+		return data != null && data.TryGetValue(key, out value) && value is bool && (bool)value;
+	}
+
+	/// <summary>
+	/// A small request from a click handler. It runs inside async void code, so a failed request
+	/// gives an empty answer instead of throwing.
+	/// </summary>
+	private async Task<Dictionary<string, object>> ApiAsync(string method, string path, object body) {
+		try {
+			return method == "GET" ? await client.GetAsync(path, lifetime.Token) : await client.PostAsync(path, body, lifetime.Token);
+		} catch (ServiceException) {
+			return new Dictionary<string, object>();
+		} catch (OperationCanceledException) {
+			return new Dictionary<string, object>();
+		}
+	}
+
 	// One page renderer; only the contents after the persistent header change.
 	private void Navigate(string pageName) {
 		// Once the lifetime token is cancelled no page is built, so late async callbacks that call
@@ -52,7 +154,7 @@ internal partial class LauncherWindow : System.Windows.Window {
 		// Leaving the login page cancels any sign-in still running through authWork.
 		if (pageName != "login" && authWork != null) authWork.Cancel();
 		// The rewritten route is stored before the header and page are built, so later checks
-		// against route in Authenticate and UpdateStatusView see the final value.
+		// against route in SignIn and UpdateStatusView see the final value.
 		route = pageName;
 		MakeHeader();
 		FrameworkElement page;
@@ -157,72 +259,15 @@ internal partial class LauncherWindow : System.Windows.Window {
 	}
 
 	/// <summary>
-	/// Re-reads the signed-in profile and does nothing when nobody is signed in. The background
-	/// flag decides how failures surface: foreground calls show a message, while background calls
-	/// only adjust the offline state and redraw.
-	/// </summary>
-	private async Task RefreshProfileAsync(bool background = false) {
-		if (profile == null || lifetime.IsCancellationRequested) return;
-		// The snapshot shows whether newer data was applied while this call waited. Both stale
-		// results and stale errors are dropped.
-		int snapshotVersion = fetchVersion;
-		try {
-			Dictionary<string, object> updated = await client.FetchProfileAsync(lifetime.Token);
-			if (lifetime.IsCancellationRequested || fetchVersion != snapshotVersion) return;
-			serverOffline = false;
-			// Exceptions while applying the profile are caught apart from client failures, so they
-			// never end the session; only a foreground call reports them.
-			try {
-				SetProfile(updated, background);
-			} catch (Exception e) {
-				if (!lifetime.IsCancellationRequested && !background) ShowAccountMessage(LauncherText(e));
-			}
-		} catch (LoginClient.Exception e) {
-			if (lifetime.IsCancellationRequested || fetchVersion != snapshotVersion) return;
-			// These four statuses end the session: the profile is dropped, the client forgets its
-			// session and the server is marked offline. A foreground caller sees the message and
-			// lands on the sample page unless server setup is open. A background caller redraws
-			// with accountChanged true, which turns an open account page into login.
-			if (e.StatusCode == HttpStatusCode.Unauthorized ||
-				e.StatusCode == HttpStatusCode.Forbidden ||
-				e.StatusCode == (HttpStatusCode)423 || e.StatusCode == (HttpStatusCode)429) {
-				serverOffline = true;
-				profile = null;
-				client.ForgetSession();
-				if (!background) {
-					ShowAccountMessage(LauncherText(e));
-					if (route != "setup") Navigate("sample");
-				} else {
-					UpdateStatusView(true);
-				}
-				return;
-			}
-			// Any other client error is treated as an unreachable server while the session is
-			// kept. In background mode only the first such failure redraws; repeats while already
-			// offline change nothing.
-			if (background) {
-				if (!serverOffline) { serverOffline = true; UpdateStatusView(false); }
-				return;
-			}
-			serverOffline = true;
-			ShowAccountMessage(LauncherText(e));
-		} catch (Exception e) {
-			// Unexpected errors leave all state as it was and are shown only to foreground
-			// callers.
-			if (!lifetime.IsCancellationRequested && !background) ShowAccountMessage(LauncherText(e));
-		}
-	}
-
-	/// <summary>
-	/// Provider sign-in and credential sign-in share Authenticate. An empty provider string selects
-	/// the username and password path.
+	/// Provider sign-in and credential sign-in share SignIn. An empty provider string selects the
+	/// username and password path.
 	/// </summary>
 	private void StartPlayerLogin(string provider) {
-		Authenticate(provider, "", "", false);
+		SignIn(provider, "", "", false);
 	}
 
 	private void SubmitPlayerCredentials(string username, string password, bool register) {
-		Authenticate("", username, password, register);
+		SignIn("", username, password, register);
 	}
 
 	/// <summary>
@@ -230,61 +275,6 @@ internal partial class LauncherWindow : System.Windows.Window {
 	/// </summary>
 	private void CancelPlayerLogin() {
 		if (authWork != null) authWork.Cancel();
-	}
-
-	/// <summary>
-	/// Runs as async void from click handlers and reports every outcome through AuthMessage and
-	/// AuthState. Each call replaces authWork, so cancelling only reaches the latest attempt.
-	/// </summary>
-	private async void Authenticate(string provider, string username, string password, bool register) {
-		authWork = new CancellationTokenSource();
-		AuthMessage = register ? "Бүртгэлийг үүсгэж байна." : "Нэвтэрч байна.";
-		// Credential sign-in uses local-waiting and providers use waiting; SignInPage shows the
-		// browser prompt only for waiting.
-		AuthState = provider == "" ? "local-waiting" : "waiting";
-		// The login page is redrawn only if still open; otherwise the state is kept and shown the
-		// next time login is built.
-		if (route == "login") Navigate("login");
-		try {
-			AuthResult result;
-			if (register) {
-				// Registration takes two steps: create the account, then log in normally with the
-				// same credentials to obtain the profile. The callback switches between the two
-				// waiting states depending on the flag the client reports.
-				await client.RegisterAsync(username, password, configured => {
-					AuthMessage = "Бүртгэлийг үүсгэж байна.";
-					AuthState = configured ? "local-waiting" : "waiting";
-					if (route == "login") Navigate("login");
-				}, authWork.Token);
-				result = new AuthResult { Profile = await client.LoginAsync(username, password, authWork.Token) };
-			} else {
-				result = await client.AuthenticateAsync(provider, username, password,
-					configured => {
-						AuthState = configured ? "local-waiting" : "waiting";
-						if (route == "login") Navigate("login");
-					}, authWork.Token);
-			}
-			// Client state is saved only after a successful sign-in, before SetProfile navigates
-			// away from login.
-			client.Save();
-			SetProfile(result.Profile);
-		} catch (Oauth2Cancel ex) {
-			AuthMessage = LauncherText(ex);
-			// A cancelled provider flow sets unconfigured, which disables the credential fields; a
-			// cancelled credential flow returns to idle.
-			AuthState = provider == "" ? "idle" : "unconfigured";
-		} catch (LoginClient.Exception ex) {
-			AuthMessage = LauncherText(ex);
-			// Status 428 maps to unconfigured rather than error, so the form offers the
-			// server-setup action instead of the normal submit.
-			AuthState = ex.StatusCode == (System.Net.HttpStatusCode)428 ? "unconfigured" : "error";
-		} catch (Exception ex) {
-			AuthMessage = LauncherText(ex);
-			AuthState = "error";
-		}
-		// After success SetProfile has already left login, so this redraw only happens for
-		// failures and cancellation.
-		if (route == "login") Navigate("login");
 	}
 
 	private static GameEntry[] MakeCatalog() {

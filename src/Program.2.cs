@@ -1,6 +1,7 @@
 /*
- * Builds parts of the launcher window in code: the provider sign-in buttons, the owner-only admin
- * page, the library page for the current game, and a full-screen picture gallery. On the library
+ * Builds parts of the launcher window in code: the persistent header, the provider sign-in
+ * buttons, the owner-only admin page, the library page for the current game, the account,
+ * payment, settings and help pages, and a full-screen picture gallery. On the library
  * page the banner's picture follows the shared bannerIndex field. The dots, the arrows and the
  * gallery all change it through one show action, and the gallery hands its last index back through
  * onReturn, so the banner ends on the picture last viewed. Small static helpers give gradients,
@@ -281,7 +282,7 @@ internal partial class LauncherWindow : Window
             if (gameBusy) return;
             if (playInstalled) OpenSteam();
             else if (profile == null) Navigate("login");
-            else if (HasAccess) LaunchTranslation();
+            else if (HasAccess) ActionAsync();
             else Navigate("payment");
         }, "#48475977", "#AE486789", 8);
         buy.Padding = new Thickness(18, 0, 18, 0);
@@ -300,7 +301,7 @@ internal partial class LauncherWindow : Window
             {
                 var products = await ApiAsync("GET", "/api/products", null);
                 serverOffline = products.Count == 0;
-                Navigate(archive ? "library" : "pack");
+                Navigate("library");
             });
             retry.Margin = new Thickness(8, 0, 0, 0);
             actions.Children.Add(retry);
@@ -500,5 +501,233 @@ internal partial class LauncherWindow : Window
         grid.Children.Add(button);
         grid.Children.Add(Heading(title, 23));
         return grid;
+    }
+    /// <summary>
+    /// Rebuilds the persistent header: the pages, the account (sign-in while nobody is signed in),
+    /// admin for the owner, and an offline mark while the server does not answer. The entry of the
+    /// current page is drawn in the accent colour.
+    /// </summary>
+    private void MakeHeader()
+    {
+        var bar = Inline();
+        bar.Margin = new Thickness(22, 12, 0, 8);
+        var brand = Heading("ZalroNor", 19);
+        brand.VerticalAlignment = VerticalAlignment.Center;
+        brand.Margin = new Thickness(0, 0, 18, 0);
+        bar.Children.Add(brand);
+        Action<string, string, Action> entry = (caption, page, open) =>
+        {
+            var button = BasicButton(LabelText(caption, 14, route == page ? "#70E9D0" : Paper, true), caption, open,
+                "#00000000", "#222630", 6);
+            button.Padding = new Thickness(10, 6, 10, 6);
+            bar.Children.Add(button);
+        };
+        entry("Тоглоомын сан", "library", () => Navigate("library"));
+        entry("Тоглоомууд", "games", () => Navigate("games"));
+        entry("Тусламж", "help", () => Navigate("help"));
+        entry("Тохиргоо", "settings", () => Navigate("settings"));
+        entry(profile == null ? "Нэвтрэх" : Field(profile, "name"), "account", () =>
+        {
+            Navigate("account");
+            OpenAccount();
+        });
+        if (IsOwner) entry("Админ", "admin", () => Navigate("admin"));
+        if (serverOffline)
+        {
+            var offline = LabelText("Офлайн", 13, "#F5CAD6", true);
+            offline.VerticalAlignment = VerticalAlignment.Center;
+            offline.Margin = new Thickness(10, 0, 0, 0);
+            bar.Children.Add(offline);
+        }
+        header.Child = bar;
+    }
+
+    private FrameworkElement AccountPage()
+    {
+        var page = SimplePage("Миний бүртгэл");
+        if (profile == null)
+        {
+            page.Children.Add(Paragraph("Бүртгэлээ харахын тулд нэвтэрнэ үү.", 15));
+            page.Children.Add(ButtonRow(GradientButton("Нэвтрэх", () => Navigate("login"))));
+            return page;
+        }
+        // The game whose access the profile carries, as AdminPage picks it.
+        var game = CurrentGame.InProgress ? catalog[0] : CurrentGame;
+        var details = new StackPanel();
+        details.Children.Add(Heading(Field(profile, "name"), 22));
+        details.Children.Add(DetailRow("Бүртгэлийн ID", Field(profile, "account_id"), true));
+        details.Children.Add(DetailRow(game.Title + " тоглоомын эрх",
+            AccessText(Flag(profile, "active"), Number(profile, "expires_at")), false));
+        details.Children.Add(DetailRow("Бүх тоглоомын эрх",
+            AccessText(Flag(profile, "library_active"), Number(profile, "library_expires")), false));
+        page.Children.Add(Padded(details));
+        page.Children.Add(ButtonRow(ActionButton("Шинэчлэх", ReloadProfile),
+            HasAccess ? null : ActionButton("Эрх авах", () => Navigate("payment"), true),
+            IsOwner ? ActionButton("Админ", () => Navigate("admin")) : null,
+            ActionButton("Гарах", SignOut)));
+        return page;
+    }
+
+    /// <summary>
+    /// Access has no payment provider: the player gives the account ID to the admin, who grants
+    /// the period the admin page's buttons name.
+    /// </summary>
+    private FrameworkElement PaymentPage()
+    {
+        var page = SimplePage("Тоглох эрх авах");
+        page.Children.Add(Paragraph("Орчуулга ашиглах эрхийг админ таны бүртгэлийн ID-д нээж өгнө. " +
+            "Төлбөрөө админтай тохиролцоод ID-гаа түүнд өгнө үү.", 15));
+        var prices = new StackPanel();
+        foreach (var price in new[] { "1 сар · 5,000 ₮", "6 сар · 27,000 ₮", "1 жил · 50,000 ₮" })
+        {
+            var line = Heading(price, 17);
+            line.Margin = new Thickness(0, 3, 0, 3);
+            prices.Children.Add(line);
+        }
+        page.Children.Add(Padded(prices));
+        if (profile == null)
+        {
+            page.Children.Add(Paragraph("ID-гаа авахын тулд эхлээд нэвтэрнэ үү.", 15));
+            page.Children.Add(ButtonRow(GradientButton("Нэвтрэх", () => Navigate("login"))));
+            return page;
+        }
+        page.Children.Add(DetailRow("Бүртгэлийн ID", Field(profile, "account_id"), true));
+        page.Children.Add(ButtonRow(ActionButton("Эрхээ шалгах", LoadAsync, true)));
+        return page;
+    }
+
+    private FrameworkElement GameSettings()
+    {
+        var page = SimplePage("Тохиргоо");
+        page.Children.Add(Heading("Deadlock-ийн хавтас", 19));
+        page.Children.Add(Paragraph(FindDeadlock() ?? "Deadlock-ийн хавтас олдсонгүй.", 15));
+        var choose = ActionButton("Өөр хавтас сонгох", () =>
+        {
+            using (var dialog = new System.Windows.Forms.FolderBrowserDialog { Description = "Deadlock суусан хавтсыг сонгоно уу." })
+            {
+                if (dialog.ShowDialog() != System.Windows.Forms.DialogResult.OK) return;
+                // A folder without the game is not kept, so FindDeadlock goes on finding the old one.
+                if (!Mod.IsDeadlock(dialog.SelectedPath))
+                {
+                    Notice("Энэ хавтсанд Deadlock олдсонгүй.");
+                    return;
+                }
+                try
+                {
+                    ReplaceSafe(GameFolderFile, System.Text.Encoding.UTF8.GetBytes(dialog.SelectedPath));
+                }
+                catch (Exception)
+                {
+                    Notice("Хавтсыг хадгалж чадсангүй.");
+                    return;
+                }
+                Navigate("settings");
+            }
+        });
+        page.Children.Add(ButtonRow(choose, HasInstalledTranslation() ? ActionButton("Орчуулгыг устгах", Remove) : null));
+        var language = Heading("Тоглоомд монгол хэл сонгох", 19);
+        language.Margin = new Thickness(0, 30, 0, 0);
+        page.Children.Add(language);
+        page.Children.Add(Paragraph("Орчуулга суусны дараа тоглоомын Settings → Language цэснээс «Mongolian»-г " +
+            "сонгоно уу. Монгол хэл Bulgarian хэлний байрыг ашигладаг.", 15));
+        return page;
+    }
+
+    private FrameworkElement HelpPage()
+    {
+        var page = SimplePage("Тусламж");
+        var entries = new[]
+        {
+            new HelpEntry("Суулгах", "Орчуулгыг хэрхэн суулгах вэ?",
+                "Нэвтэрч, эрхээ нээлгэсний дараа тоглоомын сангаас «Тоглох»-г дарна. Лаунчер орчуулгыг суулгаад Deadlock-ийг Steam-ээр нээнэ."),
+            new HelpEntry("Суулгах", "Deadlock олдохгүй байна.",
+                "Тохиргоо хэсэгт тоглоомын хавтсаа сонгоно уу. Хавтсанд game\\citadel\\gameinfo.gi файл байх ёстой."),
+            new HelpEntry("Суулгах", "Орчуулгыг хэрхэн устгах вэ?",
+                "Тохиргоо хэсгээс «Орчуулгыг устгах»-г дарна. Тоглоомын өөрийн файлууд сэргэнэ."),
+            new HelpEntry("Бүртгэл", "Тоглох эрхээ яаж авах вэ?",
+                "Бүртгэлийн ID-гаа админд өгч эрхээ нээлгэнэ. ID тань «Миний бүртгэл» хуудсанд бий."),
+        };
+        string group = null;
+        foreach (var entry in entries)
+        {
+            if (entry.Group != group)
+            {
+                group = entry.Group;
+                var title = LabelText(group, 15, "#70E9D0", true);
+                title.Margin = new Thickness(0, 14, 0, 6);
+                page.Children.Add(title);
+            }
+            page.Children.Add(Heading(entry.Question, 17));
+            page.Children.Add(Paragraph(entry.Answer, 15));
+        }
+        return page;
+    }
+
+    /// <summary>
+    /// Access as the admin page shows it: the end in Ulaanbaatar time (UTC+8), no end, or inactive.
+    /// </summary>
+    private static string AccessText(bool active, long expires)
+    {
+        if (!active) return "Идэвхгүй";
+        if (expires <= 0) return "Хугацаагүй";
+        return new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddSeconds(expires).AddHours(8)
+            .ToString("yyyy.MM.dd HH:mm", System.Globalization.CultureInfo.InvariantCulture) + " хүртэл";
+    }
+
+    /// <summary>Lays buttons out left to right below a page's text; a null stands for a button left out.</summary>
+    private static WrapPanel ButtonRow(params Button[] buttons)
+    {
+        var row = new WrapPanel { Margin = new Thickness(0, 18, 0, 0) };
+        foreach (var button in buttons)
+        {
+            if (button == null) continue;
+            button.Margin = new Thickness(0, 0, 10, 8);
+            row.Children.Add(button);
+        }
+        return row;
+    }
+
+    private static ScrollViewer Scroll(FrameworkElement page)
+    {
+        return new ScrollViewer { Content = page, VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
+            HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled };
+    }
+
+    private static StackPanel Inline()
+    {
+        return new StackPanel { Orientation = Orientation.Horizontal };
+    }
+
+    /// <summary>A text button in the accent colour.</summary>
+    private static Button Link(string caption, Action action)
+    {
+        var link = BasicButton(LabelText(caption, 14, "#70E9D0", true), caption, action, "#00000000", "#222630", 6);
+        link.Padding = new Thickness(8, 5, 8, 5);
+        return link;
+    }
+
+    /// <summary>A glyph-only button; its name is read out and shown as its tooltip.</summary>
+    private static Button Pictogram(string glyph, string name, Action action)
+    {
+        var button = BasicButton(Glyph(glyph, 15, Paper), name, action, "#00000000", "#2A2E38", 6);
+        button.Width = 38;
+        button.Height = 34;
+        button.ToolTip = name;
+        return button;
+    }
+
+    private static Button GradientButton(string caption, Action action)
+    {
+        var button = BasicButton(LabelText(caption, 14, "#0E1116", true), caption, action, "#70E9D0", "#9AF0DE", 8);
+        button.Background = Shade("#70E9D0", "#9DB8FF", false);
+        button.MinHeight = 42;
+        button.Padding = new Thickness(18, 8, 18, 8);
+        return button;
+    }
+
+    /// <summary>Shows text on the window's one message line until the next notice replaces it.</summary>
+    private void Notice(string text)
+    {
+        notice.Text = text;
     }
 }
