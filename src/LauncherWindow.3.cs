@@ -2,8 +2,8 @@
  * Handles the launcher window's sign-in, sign-out and profile refresh, and the owner screen's
  * grant, revoke and package upload requests. Sign-in, heartbeat ticks, game selection, window load
  * and opening the account all lead into RefreshProfileAsync. Each refresh takes a new fetchVersion
- * and ignores its response or error once that number has moved on. The shared refreshing, gameBusy
- * and authWork flags keep heartbeat refreshes from overlapping other work, and every request
+ * and ignores its response or error once that number has moved on. The shared refreshing count,
+ * gameBusy and authWork keep heartbeat refreshes from overlapping other work, and every request
  * observes the lifetime token.
  */
 #nullable disable
@@ -66,7 +66,7 @@ internal partial class LauncherWindow : Window {
   private async void HeartbeatTick(object sender, EventArgs e) {
     // A tick is skipped while a refresh, a game action or a sign-in is running, so background
     // refreshes never overlap them.
-    if (refreshing || gameBusy || authWork != null)
+    if (refreshing > 0 || gameBusy || authWork != null)
       return;
     await RefreshProfileAsync(true);
   }
@@ -84,7 +84,7 @@ internal partial class LauncherWindow : Window {
     // result and errors are ignored. For example, a call holding 7 that finishes after
     // fetchVersion became 8 does nothing.
     int version = ++fetchVersion;
-    refreshing = true;
+    refreshing++;
     try {
       try {
         Dictionary<string, object> user = await client.GetAsync(
@@ -129,8 +129,9 @@ internal partial class LauncherWindow : Window {
         }
       } catch (OperationCanceledException) {}
     } finally {
-      // Reset in finally so that later heartbeat ticks are not blocked forever.
-      refreshing = false;
+      // Counted down in finally so that later heartbeat ticks are not blocked forever, while a
+      // newer refresh still pending keeps them back.
+      refreshing--;
     }
   }
 

@@ -47,8 +47,9 @@ internal partial class LauncherWindow : System.Windows.Window {
 	private string route = "", returnAfterLogin = "account", lastUsername = "";
 	private string AuthState { get; set; }
 	private string AuthMessage { get; set; }
-	private bool registering, serverOffline, gameBusy, refreshing, drawing;
-	private int fetchVersion, selectedSample, bannerIndex;
+	private bool registering, serverOffline, gameBusy, drawing;
+	// How many refreshes are pending; the heartbeat waits until none is.
+	private int fetchVersion, selectedSample, bannerIndex, refreshing;
 	private readonly GameEntry[] catalog = MakeCatalog();
 	private GameEntry selectedGame;
 	private readonly Dictionary<string, BitmapSource> pictures = new Dictionary<string, BitmapSource>();

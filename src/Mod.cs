@@ -438,6 +438,7 @@ public class Mod
             return p;
         };
         Dictionary<string, byte[]> res = new Dictionary<string, byte[]>();
+        HashSet<string> asked = new HashSet<string>();
         int n = 0;
         string text = Encoding.UTF8.GetString(data["names/copy.txt"]);
         foreach (string line in text.Split('\n'))
@@ -446,9 +447,9 @@ public class Mod
             // Each valid line is "<name> <language>", and that language's localized image is
             // copied as it is.
             if (f.Length != 2) continue; // боломж дутуу нэр үлдээе
-            // n counts requested images and res holds the ones found. Missing ones are reported as
-            // found/requested.
-            n++;
+            // n counts requested images, each name once, and res holds the ones found. Missing ones
+            // are reported as found/requested.
+            if (asked.Add(f[0])) n++;
             byte[] cur = pack(f[1]).Get("panorama/images/heroes/hero_names/" + f[0] + "_localized.vsvg_c");
             if (cur != null)
                 res["panorama/images/heroes/hero_names/" + f[0] + "_localized.vsvg_c"] = cur;
@@ -457,7 +458,7 @@ public class Mod
         {
             // Removes "names/" and ".svg", six and four characters.
             string hero = svg.Key.Substring(6, svg.Key.Length - 10);
-            n++;
+            if (asked.Add(hero)) n++;
             // The russian image serves as the template. An svg written here replaces a copy.txt
             // result for the same name.
             byte[] cur = pack("russian").Get("panorama/images/heroes/hero_names/" + hero + "_localized.vsvg_c");
