@@ -204,12 +204,13 @@ internal sealed class StubServer : IDisposable {
     if (game.Length == 0) throw new Refusal(400, "invalid_game");
     var body = new MemoryStream();
     request.InputStream.CopyTo(body);
+    byte[] bytes = body.ToArray();
     try {
-      using (new ZipArchive(new MemoryStream(body.ToArray()), ZipArchiveMode.Read)) {}
+      using (new ZipArchive(new MemoryStream(bytes), ZipArchiveMode.Read)) {}
     } catch (InvalidDataException) {
       throw new Refusal(400, "invalid_package");
     }
-    packages[game] = body.ToArray();
+    packages[game] = bytes;
     return Map("game_id", game);
   }
 
