@@ -254,15 +254,15 @@ public class Mod
             throw new Exception("тоглоомын бичвэр таарахгүй байна");
         string valveDir = Path.Combine(game, @"core\resource");
         string panoramaDir = Path.Combine(game, @"core\panorama\localization");
-        bool vomBom, pomBom, chkBom;
+        bool resourceBom, panoramaBom, englishBom;
         // valve and countries must exist, since Read throws on a missing file. Only valve also
         // gets text/core_valve.txt strings and the label.
         foreach (string grp in new[] { "valve", "countries" })
         {
-            string text = LangLine.Replace(Read(Path.Combine(valveDir, grp + "_english.txt"), out vomBom), "$1\"" + Slot + "\"", 1);
+            string text = LangLine.Replace(Read(Path.Combine(valveDir, grp + "_english.txt"), out resourceBom), "$1\"" + Slot + "\"", 1);
             if (grp == "valve")
                 text = SetLabel(Swap(text, Group("core_valve")));
-            files[@"core\resource\" + grp + "_" + Slot + ".txt"] = Bytes(text, vomBom);
+            files[@"core\resource\" + grp + "_" + Slot + ".txt"] = Bytes(text, resourceBom);
         }
         foreach (string grp in new[] { "panorama", "core_tools" })
         {
@@ -272,15 +272,15 @@ public class Mod
             byte[] raw = File.ReadAllBytes(src);
             // If panorama isn't strict UTF-8, decoding throws and its bytes are copied
             // untranslated. core_tools is always copied byte for byte.
-            if (grp == "panorama") try { raw = Bytes(Swap(Read(src, out pomBom), Group("core_panorama")), pomBom); }
+            if (grp == "panorama") try { raw = Bytes(Swap(Read(src, out panoramaBom), Group("core_panorama")), panoramaBom); }
                 catch (DecoderFallbackException) { }
             files[@"core\panorama\localization\" + grp + "_" + Slot + ".txt"] = raw;
         }
-        string vkey = Path.Combine(valveDir, "valve_english.txt");
-        string valve = Read(vkey, out chkBom);
+        string valveEnglish = Path.Combine(valveDir, "valve_english.txt");
+        string valve = Read(valveEnglish, out englishBom);
         // The English valve file also gets the label. Put backs up its first original before
         // changing it.
-        files[@"core\resource\valve_english.txt"] = Bytes(SetLabel(valve), chkBom);
+        files[@"core\resource\valve_english.txt"] = Bytes(SetLabel(valve), englishBom);
         foreach (var e in files)
             Put(e.Key, e.Value);
         return "";
@@ -362,8 +362,8 @@ public class Mod
         {
             need++;
             // Strips "fonts/" and ".delta", six characters each; fonts/a.ttf.delta targets a.ttf.
-            string hero = part.Key.Substring(6, part.Key.Length - 6 - 6);
-            string rel = @"citadel\panorama\fonts\" + hero;
+            string font = part.Key.Substring(6, part.Key.Length - 6 - 6);
+            string rel = @"citadel\panorama\fonts\" + font;
             string file = Path.Combine(game, rel);
             if (!File.Exists(file)) { fail++; continue; }
             byte[] h = File.ReadAllBytes(file);
@@ -402,15 +402,15 @@ public class Mod
     /// </summary>
     static byte[] Patch(byte[] a, byte[] d)
     {
-        int before = BitConverter.ToInt32(d, 68), count = BitConverter.ToInt32(d, 72), at = 76, next = 0;
-        byte[] outFont = new byte[before];
+        int size = BitConverter.ToInt32(d, 68), count = BitConverter.ToInt32(d, 72), at = 76, next = 0;
+        byte[] outFont = new byte[size];
         for (int i = 0; i < count; i++)
         {
             if (d[at++] == 0) // copy
             {
-                int aa = BitConverter.ToInt32(d, at), len = BitConverter.ToInt32(d, at + 4);
+                int from = BitConverter.ToInt32(d, at), len = BitConverter.ToInt32(d, at + 4);
                 at += 8;
-                Buffer.BlockCopy(a, aa, outFont, next, len);
+                Buffer.BlockCopy(a, from, outFont, next, len);
                 next += len;
             }
             else // add
@@ -551,14 +551,14 @@ public class Mod
         string file = Path.Combine(game, rel);
         string s = Sha(b), had;
         byte[] was = File.Exists(file) ? File.ReadAllBytes(file) : null;
-        string is_ = was == null ? null : Sha(was);
+        string old = was == null ? null : Sha(was);
         // Backs up the current file only when it is about to change, its hash isn't one recorded
         // in mine, and it doesn't look like translated output. Reinstalls therefore keep the first
         // saved original.
-        if (was != null && is_ != s && (!mine.TryGetValue(rel, out had) || had != is_) && !LooksOurs(rel, was))
+        if (was != null && old != s && (!mine.TryGetValue(rel, out had) || had != old) && !LooksOurs(rel, was))
             Write(Path.Combine(box, "originals", rel), was); // анх удаа, тоглоомын
         // Identical content isn't rewritten, so Written counts only real changes.
-        if (is_ != s)
+        if (old != s)
         {
             Write(file, b);
             Written++;
