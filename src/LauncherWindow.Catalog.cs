@@ -1,6 +1,6 @@
 /*
  * Builds the launcher's catalogue, sample, preview, server-setup and support pages as element
- * trees in code, each method returning a fresh tree that Navigate presumably swaps in. Game cards
+ * trees in code, each method returning a fresh tree that Navigate swaps in. Game cards
  * and article tiles share one pattern: a clipped image whose height follows its width, wrapped in
  * a transparent button whose hover recolours the title and, when system animations are on, zooms
  * the image. The login-server origin comes from an embedded resource when one exists, and
@@ -212,9 +212,8 @@ internal partial class LauncherWindow : Window {
         hero.Children.Add(text);
         page.Children.Add(RoundedArt(hero,15));
         page.Children.Add(RowHeading("Орчуулж буй бусад тоглоом","Бүгдийг үзэх",delegate{Navigate("coming");}));
-        // The object casts compare references, so only this exact entry is excluded, whatever
-        // equality GameEntry defines.
-        page.Children.Add(GameGrid(catalog.Where(g=>(object)g!=(object)game&&g.InProgress).ToArray(),false));
+        // Leaves out the game this page shows.
+        page.Children.Add(GameGrid(catalog.Where(g=>g!=game&&g.InProgress).ToArray(),false));
         return page; }
     static string AppDir { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"ZalroNor"); } }
     static string ServiceFile { get { return Path.Combine(AppDir,"server.txt"); } }

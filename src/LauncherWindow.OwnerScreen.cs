@@ -161,19 +161,17 @@ internal partial class LauncherWindow : Window
             var selectedGame = LabelText("Сонгосон тоглоом · " + game.Title, 15, "#70E9D0", true);
             selectedGame.Margin = new Thickness(0, 0, 0, 16);
             view.Children.Add(selectedGame);
-            // This local panel shadows the search field, so the text box is reached through
-            // this.search below.
-            var search = new StackPanel();
-            search.Children.Add(Title("Тоглогч хайх", 18));
+            var searchPanel = new StackPanel();
+            searchPanel.Children.Add(Title("Тоглогч хайх", 18));
             var idCaption = LabelText("10 оронтой ID", 13, Muted, true);
             idCaption.Margin = new Thickness(0, 0, 0, 4);
-            search.Children.Add(idCaption);
-            AutomationProperties.SetLabeledBy(this.search, idCaption);
+            searchPanel.Children.Add(idCaption);
+            AutomationProperties.SetLabeledBy(search, idCaption);
             var findButton = GradientButton("Хайх", StartSearch);
-            search.Children.Add(InputAndAction(this.search, findButton));
+            searchPanel.Children.Add(InputAndAction(search, findButton));
             // Enter starts the same search as the button; marking the key handled stops it from
             // being processed further.
-            this.search.KeyDown += delegate(object sender, System.Windows.Input.KeyEventArgs args)
+            search.KeyDown += delegate(object sender, System.Windows.Input.KeyEventArgs args)
             {
                 if (args.Key == System.Windows.Input.Key.Return)
                 {
@@ -183,7 +181,7 @@ internal partial class LauncherWindow : Window
             };
             // Any edit drops the shown account, so its grant and revoke buttons cannot act on an
             // ID that no longer matches the box.
-            this.search.TextChanged += delegate(object sender, TextChangedEventArgs args)
+            search.TextChanged += delegate(object sender, TextChangedEventArgs args)
             {
                 selected = "";
                 account.Children.Clear();
@@ -192,7 +190,7 @@ internal partial class LauncherWindow : Window
             grid.ColumnDefinitions.Add(new ColumnDefinition());
             grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(15) });
             grid.ColumnDefinitions.Add(new ColumnDefinition());
-            grid.Children.Add(Card(search));
+            grid.Children.Add(Card(searchPanel));
             var upload = new StackPanel();
             upload.Children.Add(Title("Орчуулгын багц", 18));
             var uploadText = LabelText(game.Title + " тоглоомын шинэ ZIP багцыг сонгоно уу.", 14, Muted, false);
@@ -584,9 +582,7 @@ internal partial class LauncherWindow : Window
                 CheckPathExists = true,
                 Multiselect = false
             };
-            // This local shadows the selected field; it holds only the dialog result.
-            bool? selected = dialog.ShowDialog(owner);
-            if (selected != true)
+            if (dialog.ShowDialog(owner) != true)
             {
                 return;
             }

@@ -489,7 +489,7 @@ internal partial class LauncherWindow : Window
     {
         // The right-docked button is added first so that the heading, as the last child, fills the
         // remaining width of the DockPanel.
-        var grid = new DockPanel { Margin = new Thickness(0, 29, 0, 16) };
+        var row = new DockPanel { Margin = new Thickness(0, 29, 0, 16) };
         var link = Inline();
         link.Children.Add(LabelText(action, 13, "#C7C9D1", false));
         var more = Glyph("\uE76C", 10, Muted);
@@ -498,9 +498,9 @@ internal partial class LauncherWindow : Window
         var button = BasicButton(link, action, click, "#00000000", "#222630", 6);
         button.Padding = new Thickness(8, 5, 3, 5);
         DockPanel.SetDock(button, Dock.Right);
-        grid.Children.Add(button);
-        grid.Children.Add(Heading(title, 23));
-        return grid;
+        row.Children.Add(button);
+        row.Children.Add(Heading(title, 23));
+        return row;
     }
     /// <summary>
     /// Rebuilds the persistent header: the pages, the account (sign-in while nobody is signed in),

@@ -51,7 +51,7 @@ internal partial class LauncherWindow : Window {
       // Reading and checking run on the thread pool so the window stays responsive. An exception
       // from either passes through the await, and the upload is then never sent.
       byte[] body = await Task.Run<byte[]>(delegate {
-        var data = LauncherWindow.OwnerScreen.ReadPackage(file);
+        var data = ReadPackage(file);
         if (game.Id == "deadlock") Mod.ValidatePackage(data);
         return data;
       });

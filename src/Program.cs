@@ -18,7 +18,6 @@ using System.Windows.Controls;
 using System.Windows.Forms;
 using System.Windows.Interop;
 using System.Windows.Media.Animation;
-using LFwd = System.Windows.Forms;
 
 internal static class Program {
     [STAThread]
