@@ -170,7 +170,7 @@ internal partial class LauncherWindow : Window {
         // reach the box. The filter hides it once text is typed.
         var typed=new Grid();var ghost=LabelText("Тоглоом хайх",14,Muted,false);ghost.Margin=new Thickness(10,0,0,0);ghost.VerticalAlignment=VerticalAlignment.Center;ghost.IsHitTestVisible=false;
         typed.Children.Add(ghost);typed.Children.Add(input);adorner.Children.Add(typed);
-        var field=new Border{Width=230,Height=40,CornerRadius=new CornerRadius(8),Background=Ink("#171A21"),
+        var field=new Border{Width=230,Height=40,CornerRadius=new CornerRadius(8),Background=Ink(Card),
             BorderBrush=Ink("#343843"),BorderThickness=new Thickness(1),Child=adorner};
         DockPanel.SetDock(field,Dock.Right);command.Children.Add(field);
         var tag=Heading(upcoming?"Орчуулж байна":"Тоглоомын сан",27);

@@ -75,7 +75,7 @@ internal partial class LauncherWindow {
       // The hash must be 64 lowercase hex characters and equal the manifest version. The size must
       // be 1 to 26214400 bytes (25 MiB), which also makes the int cast at download safe.
       if (!Regex.IsMatch(sha, "\\A[a-f0-9]{64}\\z") || sha != Field(item, "version")
-          || size < 1 || size > 26214400)
+          || size < 1 || size > OwnerScreen.PackageLimit)
           throw new InvalidDataException();
       var cached = Cached(session.Scope, size, sha);
       bool downloaded = cached == null;

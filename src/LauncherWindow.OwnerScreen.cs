@@ -26,16 +26,16 @@ internal partial class LauncherWindow : Window
         /// Base for the Unix-second expiry values the server sends and receives; adding hours to it
         /// gives the displayed local times.
         /// </summary>
-        private static readonly DateTime Epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+        internal static readonly DateTime Epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
         private const string Panel = "#16171D";
         private const string Muted = "#B9BCCC";
         private const string Edge = "#2C303B";
         private const string White = "#F5F4F8";
         /// <summary>
         /// Largest ZIP file size accepted on disk (25 MiB, as the error text in ReadPackage
-        /// states).
+        /// states), and the largest package size a manifest may name.
         /// </summary>
-        private const long PackageLimit = 26214400;
+        internal const long PackageLimit = 26214400;
         /// <summary>
         /// Cap on the total declared uncompressed size of all entries in the package (50 MiB).
         /// </summary>

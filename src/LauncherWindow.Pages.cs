@@ -670,7 +670,7 @@ internal partial class LauncherWindow : Window
     {
         if (!active) return "Идэвхгүй";
         if (expires <= 0) return "Хугацаагүй";
-        return new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddSeconds(expires).AddHours(8)
+        return OwnerScreen.Epoch.AddSeconds(expires).AddHours(8)
             .ToString("yyyy.MM.dd HH:mm", System.Globalization.CultureInfo.InvariantCulture) + " хүртэл";
     }
 
