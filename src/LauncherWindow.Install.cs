@@ -95,7 +95,7 @@ internal partial class LauncherWindow {
           throw new InvalidOperationException(
             "Тоглоомын хувилбар эсвэл бичих эрхээ шалгана уу.");
       // Ажиллуулж чадсан шинэ багцыг л энэ төхөөрөмжөд хадгална.
-      ReplaceSafe(Path.Combine(root, "mongolian-mod-backup", "teldanex-owner.txt"),
+      ReplaceSafe(OwnerMarker(root),
           Encoding.ASCII.GetBytes(session.Scope));
       if (downloaded)
         try {
@@ -125,7 +125,7 @@ internal partial class LauncherWindow {
       await Task.Run(() => {
         // The owner marker is deleted only after Remove returns without throwing.
         Ready(root); new Mod(root, null).Remove();
-        File.Delete(Path.Combine(root, "mongolian-mod-backup", "teldanex-owner.txt"));
+        File.Delete(OwnerMarker(root));
       });
       Notice("Орчуулгыг устгалаа.");
     } catch (InvalidOperationException exception) { Notice(exception.Message); }
@@ -164,6 +164,9 @@ internal partial class LauncherWindow {
 
   static string PackCache(string scope) { return Path.Combine(AppDir, "package-" + scope + ".bin"); }
 
+  /// <summary>The file in the game's backup folder that names the account the installed translation belongs to.</summary>
+  static string OwnerMarker(string root) { return Path.Combine(root, "mongolian-mod-backup", "teldanex-owner.txt"); }
+
   /// <summary>
   /// The scope's cached package when it is readable and still has the manifest's size and
   /// fingerprint; null otherwise.
@@ -184,7 +187,7 @@ internal partial class LauncherWindow {
 
   /// <summary>Removes the translation when the owner marker names this scope.</summary>
   static void RemoveIfOwned(string root, string scope) {
-    string marker = Path.Combine(root, "mongolian-mod-backup", "teldanex-owner.txt");
+    string marker = OwnerMarker(root);
     if (!File.Exists(marker) || File.ReadAllText(marker, Encoding.ASCII) != scope) return;
     new Mod(root, null).Remove();
     File.Delete(marker);
@@ -209,6 +212,6 @@ internal partial class LauncherWindow {
 
   static bool HasInstalledTranslation() {
     string root = FindDeadlock();
-    return root != null && File.Exists(Path.Combine(root, "mongolian-mod-backup", "teldanex-owner.txt"));
+    return root != null && File.Exists(OwnerMarker(root));
   }
 }
